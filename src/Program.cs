@@ -170,7 +170,7 @@ namespace Setup
                     // returns nonzero when the value does not fit, and the current version is then
                     // never compared.
                     int bufferSize = 32;
-                    StringBuilder versionString = new StringBuilder(32);
+                    StringBuilder versionString = new StringBuilder(bufferSize);
                     int queryResult = MsiGetProductInfoEx(productCode, null, MSIINSTALLCONTEXT.MSIINSTALLCONTEXT_MACHINE,
                                                           "VersionString", versionString, ref bufferSize);
                     if (queryResult == 0)
